@@ -1,6 +1,4 @@
 using System.Windows;
-using Microsoft.WindowsAPICodePack.Shell;
-using Microsoft.WindowsAPICodePack.Shell.PropertySystem;
 
 namespace Style
 {
