@@ -2072,6 +2072,7 @@ namespace Style
         private void updateTempDirs()
         {
             delTempDir();
+            this.CancelJobProcess = false;
             this.tempPath = global::Style.Properties.Settings.Default.tempDir + "\\style\\";
             this.tempMoviePath = global::Style.Properties.Settings.Default.tempDir + "\\style\\movie\\";
 
