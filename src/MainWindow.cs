@@ -1461,6 +1461,7 @@ namespace Style
         {
             //Get the selected item.
             dynamic item = modelList.SelectedItem;
+            this.isAll = false;
             if (item != null && item.Name.ToLower() == "run all models") {
                 this.isAll = true;
             }
