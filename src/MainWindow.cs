@@ -530,10 +530,15 @@ namespace Style
                 if (isAll)
                 {
                     showMessage("error", "running all: " + selectedModel);
+                    string originalFilepath = this.filepath;
+                    string originalFileName = this.fileName;
                     foreach (MyModelImages model in modelList.ItemsSource)
                     {
                         if (model.Name.ToUpper() != "RUN ALL MODELS")
                         {
+                            // Each style runs on the original, not on the previous style's output.
+                            this.filepath = originalFilepath;
+                            this.fileName = originalFileName;
                             Console.WriteLine("RUN: " + model.Name);
                             selectedModel = model.Name.ToLower() + ".model.npz";
                             selectedModel = FirstCharToUpper(selectedModel);
