@@ -25,7 +25,7 @@ namespace Style
         private string ModelPath = @"Assets\models\";
         private string ext;
         private string currentAssemblyPath;
-        private string tempPath = global::Style.Properties.Settings.Default.tempDir + "\\style\\";
+        private string tempPath = global::Style.Properties.Settings.Default.tempDir == "" ? "" : global::Style.Properties.Settings.Default.tempDir + "\\style\\";
         private string tempMoviePath = global::Style.Properties.Settings.Default.tempDir + "\\style\\movie\\";
         private string selectedModel = "";
         private string timetaken = "";
@@ -375,6 +375,7 @@ namespace Style
             }
             else
             {
+                Mouse.OverrideCursor = System.Windows.Input.Cursors.Arrow;
                 showMessage("error", "File type "+this.ext +" not supported. Please try another movie or image");
             }
         }
@@ -553,6 +554,7 @@ namespace Style
                         }
                     }
                     this.selectedModel = "Run all models";
+                    stopProgressbar();
                     return;
                 }
 
@@ -708,7 +710,7 @@ namespace Style
                             advancedParams += " --original_colors";
                         }
 
-                        if (selectedModel == "Candy.model" || selectedModel == "Edtaonisl.model" || selectedModel == "Colored Pencil Lines.model")
+                        if (selectedModel == "Candy.model.npz" || selectedModel == "Edtaonisl.model.npz" || selectedModel == "Colored pencil lines.model.npz")
                         {
                             advancedParams += " --smooth";
                         }
@@ -807,7 +809,7 @@ namespace Style
 
                         // Load new image
                         this.filepath = outputMovieFilePath;
-                        this.fileName = outputFileName;
+                        this.fileName = Path.GetFileName(@outputMovieFilePath);
                         btnBack.Visibility = Visibility.Visible;
                     }
                     this.stopProgressbar();
@@ -883,7 +885,7 @@ namespace Style
                                 advancedParams += " --original_colors";
                             }
 
-                            if (selectedModel == "Candy.model" || selectedModel == "Edtaonisl.model" || selectedModel == "Colored Pencil Lines.model")
+                            if (selectedModel == "Candy.model.npz" || selectedModel == "Edtaonisl.model.npz" || selectedModel == "Colored pencil lines.model.npz")
                             {
                                 advancedParams += " --smooth";
                             }
@@ -981,7 +983,7 @@ namespace Style
                         advancedParams += " --original_colors";
                     }
 
-                    if (selectedModel == "Candy.model" || selectedModel == "Edtaonisl.model" || selectedModel == "Colored Pencil Lines.model")
+                    if (selectedModel == "Candy.model.npz" || selectedModel == "Edtaonisl.model.npz" || selectedModel == "Colored pencil lines.model.npz")
                     {
                         advancedParams += " --smooth";
                     }
@@ -1160,7 +1162,7 @@ namespace Style
                                     advancedParams += " --original_colors";
                                 }
 
-                                if (selectedModel == "Candy.model" || selectedModel == "Edtaonisl.model" || selectedModel == "Colored Pencil Lines.model")
+                                if (selectedModel == "Candy.model.npz" || selectedModel == "Edtaonisl.model.npz" || selectedModel == "Colored pencil lines.model.npz")
                                 {
                                     advancedParams += " --smooth";
                                 }
@@ -1260,7 +1262,7 @@ namespace Style
                             advancedParams += " --original_colors";
                         }
 
-                        if (selectedModel == "Candy.model" || selectedModel == "Edtaonisl.model" || selectedModel == "Colored Pencil Lines.model")
+                        if (selectedModel == "Candy.model.npz" || selectedModel == "Edtaonisl.model.npz" || selectedModel == "Colored pencil lines.model.npz")
                         {
                             advancedParams += " --smooth";
                         }
@@ -1581,7 +1583,7 @@ namespace Style
 
             }
 
-            return tmpFile;
+            return "";
         }
 
         public string ffmpegSplit(string processFilePath)
@@ -1618,7 +1620,7 @@ namespace Style
                 // 90473 kb/s, 29.97 fps,
                 //
 
-                Regex regex = new Regex(@", (\d+) fps,", RegexOptions.Singleline);
+                Regex regex = new Regex(@", (\d+(?:\.\d+)?) fps,", RegexOptions.Singleline);
                 Match match = regex.Match(error);
 
                 if (match.Success)
