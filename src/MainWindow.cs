@@ -78,7 +78,7 @@ namespace Style
                 this.outputSizeNoRestriction1920.IsEnabled = true;
             }
 
-            // Set XMTit
+            // Set title
             this.Title = "STYLE v" + this.VERSION;
 
             // Handle duff save settings.  
@@ -698,8 +698,8 @@ namespace Style
                         }
                         Console.WriteLine("Process Image: " + image);
                         string selectedModelName = Path.GetFileNameWithoutExtension(this.selectedModel);
-                        string selectedModelNameExt = Path.GetExtension(image);
-                        string selectedModelPath = Path.GetFileNameWithoutExtension(image);
+                        string inputFileExt = Path.GetExtension(image);
+                        string inputFileBaseName = Path.GetFileNameWithoutExtension(image);
 
                         ProcessStartInfo start = new ProcessStartInfo(currentAssemblyPath + "Assets\\generate.exe");
                         start.WorkingDirectory = currentAssemblyPath + @"\Assets\";
@@ -849,10 +849,10 @@ namespace Style
 
             string savePath = global::Style.Properties.Settings.Default.saveTo; 
             string selectedModelName = Path.GetFileNameWithoutExtension(this.selectedModel);
-            string selectedModelNameExt = Path.GetExtension(processFileName);
-            string selectedModelPath = Path.GetFileNameWithoutExtension(processFileName);
+            string inputFileExt = Path.GetExtension(processFileName);
+            string inputFileBaseName = Path.GetFileNameWithoutExtension(processFileName);
 
-            string newFileNameDisplay = getNewFileName(savePath, selectedModelPath + "_" + selectedModelName.Replace(' ', '_').Replace(".model","") + selectedModelNameExt);
+            string newFileNameDisplay = getNewFileName(savePath, inputFileBaseName + "_" + selectedModelName.Replace(' ', '_').Replace(".model","") + inputFileExt);
             string newFileName = savePath + newFileNameDisplay;
 
             showMessage("message", "Processing...");
@@ -865,7 +865,7 @@ namespace Style
                     try {
                         
                         // Loop through files (this wont work properly as needs to be ordered :/ 
-                        int fileCount2 = 0;
+                        int fileCount = 0;
                         string[] files = Directory.GetFiles(tempMoviePath, "*.*", SearchOption.AllDirectories).Where(s => supportedExtensions.Contains(Path.GetExtension(s).ToLower())).ToArray();
 
                         foreach (string image in files)
@@ -907,7 +907,7 @@ namespace Style
 
                             Process process = Process.Start(start);
 
-                            Console.WriteLine("------- PROCESS GIF IMAGE " + fileCount2 + " >>");
+                            Console.WriteLine("------- PROCESS GIF IMAGE " + fileCount + " >>");
                             Console.WriteLine(image);
 
 
@@ -954,7 +954,7 @@ namespace Style
                             progress.Report(progressBarValue);
 
 
-                            fileCount2++;                            
+                            fileCount++;                            
                         }
 
                         // Add to the progress bar... :/ It doesnt DEFO updated. 
@@ -964,7 +964,7 @@ namespace Style
                             gifJoin(fileName, fps);
                         }
 
-                        Console.WriteLine(fileCount2);
+                        Console.WriteLine(fileCount);
                     }
                     catch (Exception er)
                     {
@@ -1118,10 +1118,10 @@ namespace Style
 
                 string savePath = global::Style.Properties.Settings.Default.saveTo; 
                 string selectedModelName = Path.GetFileNameWithoutExtension(this.selectedModel);
-                string selectedModelNameExt = Path.GetExtension(processFileName);
-                string selectedModelPath = Path.GetFileNameWithoutExtension(processFileName);
+                string inputFileExt = Path.GetExtension(processFileName);
+                string inputFileBaseName = Path.GetFileNameWithoutExtension(processFileName);
 
-                string newFileNameDisplay = getNewFileName(savePath, selectedModelPath + "_" + selectedModelName.Replace(' ', '_').Replace(".model", "") + selectedModelNameExt);
+                string newFileNameDisplay = getNewFileName(savePath, inputFileBaseName + "_" + selectedModelName.Replace(' ', '_').Replace(".model", "") + inputFileExt);
                 string newFileName = savePath + newFileNameDisplay;
 
                 
@@ -1650,14 +1650,14 @@ namespace Style
  
                 string savePath = global::Style.Properties.Settings.Default.saveTo;
                 string selectedModelName = Path.GetFileNameWithoutExtension(this.selectedModel);
-                string selectedModelNameExt = Path.GetExtension(this.fileName);
-                string selectedModelPath = Path.GetFileNameWithoutExtension(this.fileName);
+                string inputFileExt = Path.GetExtension(this.fileName);
+                string inputFileBaseName = Path.GetFileNameWithoutExtension(this.fileName);
 
-                string newFileNameDisplay = getNewFileName(savePath, selectedModelPath + "_" + selectedModelName.Replace(' ', '_').Replace(".model", "") + selectedModelNameExt);
+                string newFileNameDisplay = getNewFileName(savePath, inputFileBaseName + "_" + selectedModelName.Replace(' ', '_').Replace(".model", "") + inputFileExt);
                 string newFileName = savePath + newFileNameDisplay;
 
                 string newExportMovieName = Path.GetFileNameWithoutExtension(this.filepath).Replace(' ', '_');
-                string newMovieFileName = folderPath + newExportMovieName + selectedModelNameExt;
+                string newMovieFileName = folderPath + newExportMovieName + inputFileExt;
 
 
                 ProcessStartInfo start = new ProcessStartInfo(currentAssemblyPath + "Assets\\ffmpeg\\ffmpeg.exe");
@@ -1816,10 +1816,10 @@ namespace Style
             {
                 string savePath = global::Style.Properties.Settings.Default.saveTo;
                 string selectedModelName = Path.GetFileNameWithoutExtension(this.selectedModel);
-                string selectedModelNameExt = Path.GetExtension(input);
-                string selectedModelPath = Path.GetFileNameWithoutExtension(input);
+                string inputFileExt = Path.GetExtension(input);
+                string inputFileBaseName = Path.GetFileNameWithoutExtension(input);
 
-                string newFileNameDisplay = getNewFileName(savePath, selectedModelPath + "_" + selectedModelName.Replace(' ', '_').Replace(".model", "") + selectedModelNameExt);
+                string newFileNameDisplay = getNewFileName(savePath, inputFileBaseName + "_" + selectedModelName.Replace(' ', '_').Replace(".model", "") + inputFileExt);
                 string newFileName = savePath + newFileNameDisplay;
 
 
