@@ -175,7 +175,7 @@ namespace Style
         private void createTempDir()
         {
             Console.WriteLine(tempPath);
-            DirectoryInfo di = Directory.CreateDirectory(tempPath);
+            Directory.CreateDirectory(tempPath);
             flushTempDir();
         }
 
@@ -545,8 +545,7 @@ namespace Style
                             selectedModel = FirstCharToUpper(selectedModel);
                             if (!isVideo)
                             {
-                                Task k = processImageTask(this.filepath);
-                                k.Wait();
+                                processImageTask(this.filepath).Wait();
                                 
                             }
 
@@ -697,9 +696,6 @@ namespace Style
                             return;
                         }
                         Console.WriteLine("Process Image: " + image);
-                        string selectedModelName = Path.GetFileNameWithoutExtension(this.selectedModel);
-                        string inputFileExt = Path.GetExtension(image);
-                        string inputFileBaseName = Path.GetFileNameWithoutExtension(image);
 
                         ProcessStartInfo start = new ProcessStartInfo(currentAssemblyPath + "Assets\\generate.exe");
                         start.WorkingDirectory = currentAssemblyPath + @"\Assets\";
@@ -1168,11 +1164,11 @@ namespace Style
                                 }
                                 if (!global::Style.Properties.Settings.Default.watermark)
                                 {
-                                    start.Arguments = "\"" + image + "\" --out \"models\\" + selectedModel + "\" --model \"" + image + "\" -g gpu0 --nonwm " + global::Style.Properties.Settings.Default.outputSize + " " + advancedParams; ;
+                                    start.Arguments = "\"" + image + "\" --out \"models\\" + selectedModel + "\" --model \"" + image + "\" -g gpu0 --nonwm " + global::Style.Properties.Settings.Default.outputSize + " " + advancedParams;
                                 }
                                 else
                                 {
-                                    start.Arguments = "\"" + image + "\" --out \"models\\" + selectedModel + "\" --model \"" + image + "\" -g gpu0 " + global::Style.Properties.Settings.Default.outputSize + " " + advancedParams; ;
+                                    start.Arguments = "\"" + image + "\" --out \"models\\" + selectedModel + "\" --model \"" + image + "\" -g gpu0 " + global::Style.Properties.Settings.Default.outputSize + " " + advancedParams;
                                 }
 
                                 Console.WriteLine(start.Arguments);
@@ -1270,11 +1266,11 @@ namespace Style
 
                         if (!global::Style.Properties.Settings.Default.watermark)
                         {
-                            start.Arguments = "\"" + processFileName + "\" --out \"models\\" + selectedModel + "\" --model \"" + newFileName + "\" -g gpu0 --nonwm " + global::Style.Properties.Settings.Default.outputSize + " " + advancedParams; ;
+                            start.Arguments = "\"" + processFileName + "\" --out \"models\\" + selectedModel + "\" --model \"" + newFileName + "\" -g gpu0 --nonwm " + global::Style.Properties.Settings.Default.outputSize + " " + advancedParams;
                         }
                         else
                         {
-                            start.Arguments = "\"" + processFileName + "\" --out \"models\\" + selectedModel + "\" --model \"" + newFileName + "\" -g gpu0 " + global::Style.Properties.Settings.Default.outputSize + " " + advancedParams; ;
+                            start.Arguments = "\"" + processFileName + "\" --out \"models\\" + selectedModel + "\" --model \"" + newFileName + "\" -g gpu0 " + global::Style.Properties.Settings.Default.outputSize + " " + advancedParams;
                             Console.WriteLine(start.Arguments);
                         }
 
